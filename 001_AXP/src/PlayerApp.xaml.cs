@@ -102,6 +102,7 @@ public partial class PlayerApp : Application
         _host?.Dispose();
         _host = null;
         PlayerLastSlot.Leave();
+        AppUpdate.ApplyOnExit();   // 창이 아직 있을 때 넘겨야 다시 열 자리(ReopenArgs)가 남는다
     }
 
     /// <summary>
@@ -114,7 +115,6 @@ public partial class PlayerApp : Application
         AiSubsReader.WaitSaved(TimeSpan.FromSeconds(2));
         ReleaseHost();
         ToolSignal.Post(ToolSignalKind.Close);
-        AppUpdate.ApplyOnExit();
         base.OnExit(e);
     }
 

@@ -17,7 +17,7 @@ internal static class Program
             var last = LastTool.Choose();  // 마지막 도구
             if (last == null) { CrashGuard.Note("ax-tools", "띄울 도구가 없습니다(도구 표 · 실행 파일)"); return 1; }
             if (ToolLauncher.OpenAsync(last.Id).GetAwaiter().GetResult()) return 0;
-            CrashGuard.Note("ax-tools", last.Label + " 을 띄우지 못했습니다");
+            CrashGuard.Note("ax-tools", last.Name + " 을 띄우지 못했습니다");
             if (last.Id != "axe" && ToolTable.Find("axe") != null && ToolLauncher.OpenAsync("axe").GetAwaiter().GetResult()) return 0;  // 마지막 도구조차 못 띄우면 AXE
             return 1;  // 도구를 못 띄운 실패 표식
         }
