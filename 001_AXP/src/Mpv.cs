@@ -124,13 +124,19 @@ public sealed class Mpv : IDisposable
     /// <param name="window">영상을 그릴 창 핸들(wid).</param>
     /// <param name="options">mpv 옵션 - 초기화 전에 건다.</param>
     public Mpv(nint window, IEnumerable<KeyValuePair<string, string>> options)
+        : this([new("wid", window.ToInt64().ToString()), .. options]) { }
+
+    /// <summary>창 없는 엔진 - 옵션은 "이름=값,..." 한 줄(MpvOptions.Decode 등).</summary>
+    public Mpv(string options)
+        : this(options.Split(',').Select(o => o.Split('=', 2)).Select(p => KeyValuePair.Create(p[0], p[1]))) { }
+
+    private Mpv(IEnumerable<KeyValuePair<string, string>> options)
     {
         _handle = mpv_create();
         if (_handle == nint.Zero) throw new InvalidOperationException("mpv_create 실패");
 
         try
         {
-            SetOption("wid", window.ToInt64().ToString());
             foreach (var (name, value) in options)
                 SetOption(name, value);
             Check(mpv_initialize(_handle), "mpv_initialize");
@@ -157,10 +163,10 @@ public sealed class Mpv : IDisposable
     /// <summary>
     /// mpv 속성을 관찰한다 - 바뀌면 PropertyChanged 로 온다.
     /// </summary>
-    public void Observe(string name, int format, ulong id = 0)
+    public void Observe(string name, int format, ulong replyId = 0)
     {
         var h = Handle();
-        if (h != nint.Zero) mpv_observe_property(h, id, U(name), format);
+        if (h != nint.Zero) mpv_observe_property(h, replyId, U(name), format);
     }
 
     public void Unobserve(ulong id)
@@ -194,13 +200,13 @@ public sealed class Mpv : IDisposable
     public double? GetDouble(string name)
     {
         var h = Handle();
-        return h != nint.Zero && mpv_get_property(h, U(name), FormatDouble, out var v) >= 0 ? v : null;
+        return h != nint.Zero && mpv_get_property(h, U(name), FormatDouble, out double v) >= 0 ? v : null;
     }
 
     public bool? GetFlag(string name)
     {
         var h = Handle();
-        return h != nint.Zero && mpv_get_property(h, U(name), FormatFlag, out var v) >= 0 ? v != 0 : null;
+        return h != nint.Zero && mpv_get_property(h, U(name), FormatFlag, out int v) >= 0 ? v != 0 : null;
     }
 
     #endregion

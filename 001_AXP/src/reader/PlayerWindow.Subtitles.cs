@@ -9,9 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Text.Json.Nodes;
-using AX.Base;
-using AX.Media;
-using AX.Ui;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
@@ -502,6 +499,15 @@ public partial class PlayerWindow : Window
                 reader?.Dispose();
             }
         }, token);
+    }
+
+    /// <summary>스타일 없는 글자 자막 트랙을 SubFolder 에 우리 스타일의 .ass 로 풀어 두고, 재생 중인 파일에 붙인다.</summary>
+    void ExtractSubtitles(Mpv reader, string file, Track track, double aspect, CancellationToken token)
+    {
+        if (track.Codec is not ("subrip" or "mov_text" or "webvtt" or "text") || track.FfIndex is not { } stream) return;
+        string path = Path.Combine(SubFolder, $"{Environment.TickCount64}-{track.Id}.ass");
+        SubtitleMuxer.Write(track.External ? track.ExternalFile : file, stream, path, aspect, token);
+        Ui(() => AttachStyled(file, track, path, token));
     }
 
     void SubtitlesAtFirstFrame()
