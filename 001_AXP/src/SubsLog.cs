@@ -30,3 +30,6 @@ internal sealed class AiSubsLog
 
 /// <summary>What a server heard in one piece of sound — its language and lines, in seconds from the piece's start.</summary>
 internal sealed record AiHeard(string Language, IReadOnlyList<AiHeardLine> Segments);
+
+/// <summary>One line heard in a piece of sound, in seconds from the piece's start.</summary>
+internal sealed record AiHeardLine(double Start, double End, string Text);

@@ -8,7 +8,7 @@ internal static class AiSubsOverlay
 {
     public const int Height = 1080;
 
-    public static string Events(string text, string original, double hostWidth, double hostHeight, double aspect, double subPos)
+    public static string Events(string text, string? original, double hostWidth, double hostHeight, double aspect, double subPos)
     {
         if (hostWidth <= 0 || hostHeight <= 0) return "";
         double w = 1080.0 * hostWidth / hostHeight;
@@ -24,7 +24,7 @@ internal static class AiSubsOverlay
         return style + "\n" + outline;
     }
 
-    static string Line(string text, string original, double x, double y, double font, string fill, double border, double opacity, double blur)
+    static string Line(string text, string? original, double x, double y, double font, string fill, double border, double opacity, double blur)
     {
         var inv = CultureInfo.InvariantCulture;
         var sb = new StringBuilder();

@@ -187,7 +187,7 @@ internal static class AiSubsPack
                 await FetchOnceAsync(http, file, part, finished, total, progress, stall, token).ConfigureAwait(false);
                 return;
             }
-            catch (Exception ex) when (attempt < Retries && ex is HttpRequestException or IOException or TimeoutException or InvalidOperationException)
+            catch (Exception ex) when (attempt < Retries && ex is HttpRequestException or IOException or TimeoutException or InvalidOperationException or OperationCanceledException && !token.IsCancellationRequested)
             {
                 MediaTools.DebugLog("ai-subs " + file.Name + " attempt " + attempt + "/" + Retries + ": " + ex.Message);
                 await Task.Delay(TimeSpan.FromSeconds(attempt * 2), token).ConfigureAwait(false);
@@ -257,3 +257,10 @@ internal static class AiSubsPack
 
     internal static readonly TimeSpan StallLimit = TimeSpan.FromSeconds(30);
 }
+
+/// <summary>One download of the pack: what it is, its file name, where it comes from, its size and
+/// SHA-256, and the folder an archive unpacks into (null for a model kept as it is).</summary>
+internal sealed record AiSubsFile(string Label, string Name, string Url, long Size, string Sha256, string? Folder = null);
+
+/// <summary>How far the pack download is: what is being fetched, and bytes done of all.</summary>
+internal sealed record AiSubsProgress(string Label, long Done, long Total);
