@@ -1,4 +1,3 @@
-using AX.Ui;
 using Microsoft.Win32;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
@@ -340,7 +339,7 @@ public partial class PlayList : UserControl
         {
             if (!kept.Remove(folder, out var row))
             {
-                row = new ListNode(folder, isRoot: true, depth: 0, name: null)
+                row = new ListNode(folder, isFolder: true, depth: 0, parent: null)
                 {
                     ChildrenRead = OnChildrenRead,
                 };
@@ -1305,7 +1304,7 @@ public partial class PlayList : UserControl
         var rows = _queue.Items!.Where(Exists)
             .Select(path => kept.TryGetValue(path, out var waiting) && waiting.TryDequeue(out var reused)
                 ? reused
-                : new ListNode(path, isRoot: false, depth: 0, name: null))
+                : new ListNode(path, isFolder: false, depth: 0, parent: null))
             .ToList();
         ListNode.Reconcile(_roots, rows);
 
