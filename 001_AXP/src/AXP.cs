@@ -4,8 +4,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using AX.Media;
-using AX.Ui;
 
 namespace EVRARO;
 
@@ -321,13 +319,13 @@ public partial class PlayerWindow
         }
     }
 
-    private void OnCloseClick(object sender, RoutedEventArgs e) => QuitSafelyAsync();
+    private void OnCloseClick(object sender, RoutedEventArgs e) => PlayerHost.QuitAsync();
 
     private void OnClosingWindow(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         if (_allowClose) return;
         e.Cancel = true;
-        Dispatcher.BeginInvoke(() => QuitSafelyAsync());
+        Dispatcher.BeginInvoke(() => PlayerHost.QuitAsync());
     }
 
     internal static Action<string>? CloseProbe { get; set; }
@@ -586,7 +584,7 @@ public partial class PlayerWindow
         if (_settingsPopup is { IsOpen: true }) _settingsPopup.IsOpen = false;
     }
 
-    private void CloseSettingsOnOutside(MouseButtonEventArgs e, bool swallow)
+    private void CloseSettingsOnOutside(MouseButtonEventArgs e, bool swallow = true)
     {
         if (_settingsPopup is not { IsOpen: true }) return;
         if (e.OriginalSource is DependencyObject source

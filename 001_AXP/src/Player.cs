@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using AX.Ui;
 using Window = System.Windows.Window;
 
 namespace EVRARO;
@@ -139,7 +138,7 @@ public partial class PlayerWindow
         {
             control.Foreground = light;
             control.ApplyTemplate();
-            if (Find(control) is DependencyObject root) HoverGrow.SetScale(root, ToolbarGrow);
+            if (FindScaled(control) is DependencyObject root) HoverGrow.SetScale(root, ToolbarGrow);
         }
     }
 
@@ -197,7 +196,7 @@ public partial class PlayerWindow
             SetWindowPos(hwnd, _alwaysOnTop ? HWND_TOPMOST : HWND_NOTOPMOST, 0, 0, 0, 0, 0x0013); // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE
             if (_top is not null && _bottom is not null) _top.Topmost = _bottom.Topmost = _alwaysOnTop;
             if (_mark is not null) _mark.Topmost = _alwaysOnTop;
-            ResizeMode = ResizeMode.CanResize;
+            ResizeMode = ResizeMode.CanResizeWithGrip;
             _placementBeforeFullscreen.ShowCmd = ShowCmdAfterFullscreen(_placementBeforeFullscreen.ShowCmd);
             if (!_hasPlacementBeforeFullscreen || !SetWindowPlacement(hwnd, ref _placementBeforeFullscreen))
             {

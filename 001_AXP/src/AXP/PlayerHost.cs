@@ -92,7 +92,7 @@ public static class PlayerHost
             Window.WindowState = WindowState.Normal;
         }
         WindowHelpers.BringToFront(Window);
-        if (file is not null) Window.Open(file, at, resume: at is null);
+        if (file is not null) Window.Open(file, at, sourceSize: at is null);
         else Window.RevealVideo();
         return Window;
     }

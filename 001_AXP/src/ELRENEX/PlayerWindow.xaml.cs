@@ -93,6 +93,9 @@ namespace EVRARO
             _displaySizeKnown = false;
         }
 
+        // 첫 장면에서 트랙의 영상 크기를 읽어 둔다.
+        void RememberDisplaySize() => DisplaySize();
+
         (double W, double H)? ReadDisplaySize(out bool fromTrack)
         {
             fromTrack = false;

@@ -6,10 +6,6 @@ using System.Media;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Media.Animation;
-using AX.Base;
-using AX.Base.Extensions;
-using AX.Base.Native;
-using AX.Ui;
 using Microsoft.Win32;
 using ControlsPrimitives = System.Windows.Controls.Primitives;
 
@@ -44,9 +40,6 @@ namespace EVRARO
         long _aiSaveStartedAt;
 
         double _aiSaveStartedFrom;
-
-        string _aiLanguage = AiSubsStore.KoreanCode;
-        string? _aiShown;
 
         static readonly (string Code, string Name)[] AiLanguages =
         {
@@ -372,7 +365,7 @@ namespace EVRARO
 
             var path = AiSubsStore.SrtPath(file);
             var already = SubTracks().FirstOrDefault(
-                t => t.File != null && Path.GetFullPath(t.File).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
+                t => t.ExternalFile != null && Path.GetFullPath(t.ExternalFile).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
             if (already.Id <= 0)
             {
                 if (_mpv.Command("sub-add", path, "auto") < 0)
@@ -381,7 +374,7 @@ namespace EVRARO
                 }
                 ForgetTracks();
                 already = SubTracks().FirstOrDefault(
-                    t => t.File != null && Path.GetFullPath(t.File).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
+                    t => t.ExternalFile != null && Path.GetFullPath(t.ExternalFile).Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));
                 UpdateSubtitleButton();
             }
 

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
-using Media;
 
 public partial class PlayerWindow
 {
@@ -120,6 +119,44 @@ public partial class PlayerWindow
     private static double SeekX(double seconds, double width, double duration)
     {
         return 9 + (Math.Clamp(seconds / duration, 0, 1) * (width - SeekKnob));
+    }
+
+    private static readonly System.Windows.Media.Brush SeekRest = Frozen(System.Windows.Media.Color.FromArgb(0x4D, 0xFF, 0xFF, 0xFF));
+    private static readonly System.Windows.Media.Brush SeekHover = Frozen(System.Windows.Media.Color.FromArgb(0x80, 0xFF, 0xFF, 0xFF));
+
+    // 탐색 막대를 챕터(없으면 구간 끝점)마다 칸으로 나눠 그립니다 — 바탕, 가리킨 곳까지, 재생한 곳까지.
+    private void DrawSeekBar()
+    {
+        var shown = 0;
+        var width = SeekBar.ActualWidth;
+        var duration = SeekBar.Maximum;
+        if (_opened && width > SeekKnob && duration > 0.001)
+        {
+            const double thick = 4;
+            var height = SeekPaint.ActualHeight > 0 ? SeekPaint.ActualHeight : SeekBar.ActualHeight;
+            var top = Math.Round((height - thick) / 2);
+            var start = SeekX(0, width, duration);
+            var end = SeekX(duration, width, duration);
+            var played = SeekX(SeekBar.Value, width, duration);
+            var edges = new List<double>();
+            SeekEdges(edges, SeekBounds(_chapters, _markIn, _markOut, duration), width, duration);
+            for (var i = 0; i + 1 < edges.Count; i++)
+            {
+                // 칸 사이에 1px 씩 틈을 둡니다.
+                var left = Math.Max(edges[i], start) + (i > 0 ? 1 : 0);
+                var right = Math.Min(edges[i + 1], end) - (i + 2 < edges.Count ? 1 : 0);
+                PaintSegment(left, right, top, thick, SeekRest, ref shown);
+                if (_seekHoverX is { } hover)
+                {
+                    PaintSegment(left, Math.Min(right, hover), top, thick, SeekHover, ref shown);
+                }
+                PaintPlayedSegment(left, Math.Min(right, played), top, thick, played, ref shown);
+            }
+        }
+        for (var i = shown; i < _seekShapes.Count; i++)
+        {
+            _seekShapes[i].Visibility = Visibility.Collapsed;
+        }
     }
 
     // 건너뛰기 표시 — 받은 만큼 누적해 보여 줍니다. 연타도 한 창에서 처리합니다.

@@ -8,10 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using EVRARO.Marks;
-using EVRARO.Native;
-using EVRARO.Settings;
-using EVRARO.Update;
 
 namespace EVRARO;
 
@@ -150,9 +146,9 @@ public partial class PlayerWindow : Window
         menu.Items.Add(Item(_fullscreen ? "전체 화면 끝내기" : "전체 화면",
                             KeyFor("player.fullscreen"), () => ToggleFullscreen("메뉴")));
         menu.Items.Add(Item("원본 크기", KeyFor("player.fitVideo"),
-                            () => SizeToVideo(1, user: true), _opened && !_fullscreen));
+                            () => SizeToVideo(1, announce: true), _opened && !_fullscreen));
         menu.Items.Add(Item("바탕화면 크기", KeyFor("player.sizeDesktop"),
-                            () => SizeToVideo(0, user: true), _opened && !_fullscreen));
+                            () => SizeToVideo(0, announce: true), _opened && !_fullscreen));
         menu.Items.Add(new Separator());
         menu.Items.Add(Item("항상 위", "", () => SetAlwaysOnTop(!_alwaysOnTop), check: _alwaysOnTop));
         menu.Items.Add(Item("재생 목록", KeyFor("player.playlist"),
@@ -160,7 +156,7 @@ public partial class PlayerWindow : Window
                             check: PlaylistToggle.IsChecked == true));
         menu.Items.Add(new Separator());
         menu.Items.Add(Item("설정…", "", () => PlayerHost.OpenSettings(this)));
-        menu.Items.Add(Item("종료", "Alt+F4", () => _ = QuitSafelyAsync()));
+        menu.Items.Add(Item("종료", "Alt+F4", () => _ = PlayerHost.QuitAsync()));
         menu.IsOpen = true;
     }
 
@@ -170,8 +166,8 @@ public partial class PlayerWindow : Window
         var play = new MenuItem { Header = "재생", Icon = new TextBlock { Width = TitleGap } };
         play.Items.Add(item("재생/일시 중지", KeyFor("player.play"), TogglePlay, _opened, null));
         play.Items.Add(new Separator());
-        play.Items.Add(item("이전 파일 재생", KeyFor("player.prevFile"), () => JumpFile(-1), _list.HasNeighbour(-1), null));
-        play.Items.Add(item("다음 파일 재생", KeyFor("player.nextFile"), () => JumpFile(1), _list.HasNeighbour(1), null));
+        play.Items.Add(item("이전 파일 재생", KeyFor("player.prevFile"), () => GoTo(-1), _list.HasNeighbour(-1), null));
+        play.Items.Add(item("다음 파일 재생", KeyFor("player.nextFile"), () => GoTo(1), _list.HasNeighbour(1), null));
         play.Items.Add(new Separator());
         var repeat = new MenuItem { Header = "반복 재생", Icon = new TextBlock { Width = TitleGap } };
         repeat.Items.Add(Repeat("반복 재생 순차 선택", "sequential"));
@@ -186,6 +182,10 @@ public partial class PlayerWindow : Window
         play.Items.Add(item("음량 평준화", "", () => SetNormalize(!_normalize), true, _normalize));
         return play;
     }
+
+    // 반복 재생 메뉴의 한 줄. 지금 모드에 눌림표를 단다.
+    private MenuItem Repeat(string header, string mode) =>
+        Item(header, "", () => SetRepeat(mode), true, _repeat == mode);
 
     // 탐색기에서 파일을 골라 보여 준다.
     private void RevealInExplorer()

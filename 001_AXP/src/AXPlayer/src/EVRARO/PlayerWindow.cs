@@ -31,15 +31,13 @@ using TextBlock = System.Windows.Controls.TextBlock;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Timer = System.Windows.Threading.DispatcherTimer;
-using AX.Media;
-using AX.UI;
 
 namespace EVRARO;
 
 /// <summary>창 모드 화면.</summary>
 public partial class PlayerWindow : Window
 {
-    internal static DoubleAnimationUsingKeyFrames EasedFrames((int ms, double value)[] keys)
+    internal static DoubleAnimationUsingKeyFrames Keyframes((int ms, double value)[] keys)
     {
         var animation = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.HoldEnd };
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
@@ -134,7 +132,7 @@ public partial class PlayerWindow : Window
         return item[key] is JsonValue value && value.TryGetValue<bool>(out bool flag) && flag;
     }
 
-    internal static string? NonBlank(string text)
+    internal static string? StringOf(string? text)
     {
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
@@ -168,7 +166,7 @@ public partial class PlayerWindow : Window
         if (_pending is { } next)
         {
             _pending = null;
-            Open(next.file, next.seek, next.open);
+            Open(next.path, next.start, next.autoPlay);
         }
     }
 
@@ -260,7 +258,7 @@ public partial class PlayerWindow : Window
     void OnNotify(object? a, string text) => Notify(text);
 
     /// <summary>이름·단축키·사용 가능·눌림표를 가진 메뉴 한 줄.</summary>
-    internal static System.Windows.Controls.MenuItem MenuRow(string header, string gesture,
+    internal static System.Windows.Controls.MenuItem Item(string header, string gesture,
         Action act, bool enabled = true, bool? check = null)
     {
         System.Windows.Controls.MenuItem item = new()
