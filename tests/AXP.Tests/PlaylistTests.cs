@@ -26,7 +26,7 @@ public sealed class PlaylistTests : IDisposable
     static readonly IProgress<PlayListFiles.Step> Quiet = new Inline(_ => { });
 
     [Fact]
-    public void Queue_follows_siblings_then_a_made_list_skipping_missing_files()
+    public void QueueFollowsSiblingsThenAMadeListSkippingMissingFiles()
     {
         var (a, b, c, d) = ("/v/a.mp4", "/v/b.mp4", "/v/c.mp4", "/v/d.mp4");
         var queue = new PlayQueue { Siblings = [a, b, c], Playing = "/v/x/../B.MP4" };   // Windows 처럼 같은 파일
@@ -44,7 +44,7 @@ public sealed class PlaylistTests : IDisposable
     }
 
     [Fact]
-    public void Repeat_all_wraps_to_the_first_or_last_existing_file()
+    public void RepeatAllWrapsToTheFirstOrLastExistingFile()
     {
         var queue = new PlayQueue { Items = ["/v/a.mp4", "/v/b.mp4", "/v/c.mp4"], Playing = "/v/c.mp4" };
         Assert.Null(queue.Neighbour(1, _ => true));
@@ -57,7 +57,7 @@ public sealed class PlaylistTests : IDisposable
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task Moves_files_and_a_folder(bool acrossVolumes)
+    public async Task MovesFilesAndAFolder(bool acrossVolumes)
     {
         var from = acrossVolumes ? Path.Combine("/dev/shm", $"ax-playlist-{Guid.NewGuid():N}") : Path.Combine(_root, "from");
         Directory.CreateDirectory(Path.Combine(from, "season", "extra"));
@@ -82,7 +82,7 @@ public sealed class PlaylistTests : IDisposable
     }
 
     [Fact]
-    public async Task A_name_clash_is_not_overwritten()
+    public async Task ANameClashIsNotOverwritten()
     {
         var source = Made("from/a.mp4", 1);
         var taken = Made("to/a.mp4", 2);
@@ -94,7 +94,7 @@ public sealed class PlaylistTests : IDisposable
     }
 
     [Fact]
-    public async Task A_cancel_across_volumes_leaves_no_moving_copy()
+    public async Task ACancelAcrossVolumesLeavesNoMovingCopy()
     {
         var source = Path.Combine("/dev/shm", $"ax-playlist-{Guid.NewGuid():N}.mp4");
         File.WriteAllBytes(source, new byte[8 << 20]);
@@ -114,7 +114,7 @@ public sealed class PlaylistTests : IDisposable
     }
 
     [Fact]
-    public void Lists_round_trip_with_relative_entries()
+    public void ListsRoundTripWithRelativeEntries()
     {
         var list = Path.Combine(_root, "lists", "재생목록.m3u8");
         var (near, below, outside) = (Made("lists/a.mp4"), Made("lists/sub/b.mp4"), Made("c.mp4"));
@@ -133,7 +133,7 @@ public sealed class PlaylistTests : IDisposable
     }
 
     [Fact]
-    public async Task Folder_watch_reports_a_new_file_below_a_watched_folder()
+    public async Task FolderWatchReportsANewFileBelowAWatchedFolder()
     {
         var folder = Directory.CreateDirectory(Path.Combine(_root, "watched", "inner")).FullName;
         var touched = new BlockingCollection<string>();
