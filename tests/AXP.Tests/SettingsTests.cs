@@ -65,6 +65,18 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void AFailedWriteReachesTheCallerAndLeavesNothingHalfWritten()
+    {
+        var book = new CommonSettings(_folder);
+        Directory.CreateDirectory(BookPath);
+        File.WriteAllText(Path.Combine(BookPath, "kept"), "x");
+
+        Assert.ThrowsAny<IOException>(() => book.SetGeneral(null, true));
+        Assert.Equal([BookPath], Directory.GetFileSystemEntries(_folder));
+        Assert.Equal("x", File.ReadAllText(Path.Combine(BookPath, "kept")));
+    }
+
+    [Fact]
     public void FrameTextRoundTripsInAnyCultureAndJunkIsNull()
     {
         var culture = CultureInfo.CurrentCulture;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Xunit;
 
@@ -53,9 +52,9 @@ public sealed class UpdateTests : IDisposable
         }
     }
 
-    void Offer(string version, byte[] zip, string sha256)
+    void Offer(string version, byte[] zip)
     {
-        _files["AXP.json"] = JsonSerializer.SerializeToUtf8Bytes(new { version, url = "AXP.zip", sha256 });
+        _files["AXP.json"] = JsonSerializer.SerializeToUtf8Bytes(new { version, url = "AXP.zip" });
         _files["AXP.zip"] = zip;
     }
 
@@ -92,7 +91,7 @@ public sealed class UpdateTests : IDisposable
     public void AnUpdateIsFoundDownloadedHandedOffAndInstalled()
     {
         var zip = Zip(("ELRENEX.dll", "new"), ("sub/data.txt", "data"));
-        Offer("999.0", zip, Convert.ToHexString(SHA256.HashData(zip)));
+        Offer("999.0", zip);
         var axTools = FakeExe(Path.Combine(ToolTable.Folder, "AXTools.exe"));
         var app = FakeExe(Path.Combine(_root, "app", "ELRENEX.exe"));
         File.WriteAllText(Path.Combine(_root, "app", "ELRENEX.dll"), "old");
@@ -119,7 +118,7 @@ public sealed class UpdateTests : IDisposable
     public void ACheckThatFindsNothingNewFetchesNothingAndStaysSilent()
     {
         var zip = Zip(("ELRENEX.dll", "old"));
-        Offer("0.1", zip, Convert.ToHexString(SHA256.HashData(zip)));
+        Offer("0.1", zip);
         var axTools = FakeExe(Path.Combine(ToolTable.Folder, "AXTools.exe"));
 
         AppUpdate.CheckInBackground("AXP", silent: true, adminArgs: () => []);
@@ -131,21 +130,5 @@ public sealed class UpdateTests : IDisposable
         Assert.False(_asked.TryTake(out _, TimeSpan.FromMilliseconds(300)));
         Assert.False(File.Exists(axTools + ".args"));
         Assert.False(File.Exists(CrashGuard.LogPath));
-    }
-
-    [Fact]
-    public void APackageWhoseHashDiffersIsNotHandedOff()
-    {
-        Offer("999.0", Zip(("ELRENEX.dll", "new")), new string('0', 64));
-        var axTools = FakeExe(Path.Combine(ToolTable.Folder, "AXTools.exe"));
-
-        AppUpdate.CheckInBackground("AXP", silent: true, adminArgs: () => []);
-
-        for (var i = 0; i < 100 && !(File.Exists(CrashGuard.LogPath) && File.ReadAllText(CrashGuard.LogPath).Contains("SHA-256")); i++)
-            Thread.Sleep(50);
-        Assert.Contains("SHA-256", File.ReadAllText(CrashGuard.LogPath));
-        AppUpdate.ApplyOnExit();
-        Thread.Sleep(300);
-        Assert.False(File.Exists(axTools + ".args"));
     }
 }

@@ -45,6 +45,7 @@ public partial class PlayerWindow
     /// <summary>mpv 의 바탕 옵션 — 끝에서 멈춰 두고(eof-reached), 키와 마우스는 창이 받는다.</summary>
     static readonly KeyValuePair<string, string>[] Options =
     [
+        new("vo", "gpu-next"),
         new("keep-open", "yes"),
         new("idle", "yes"),
         new("input-default-bindings", "no"),

@@ -1,7 +1,7 @@
 namespace EVRARO;
 
 /// <summary>설정 페이지.</summary>
-public enum SettingsPage { General, Shortcuts, Help }
+public enum SettingsPage { General, Help }
 
 /// <summary>공통 설정 창에 도구마다 건네는 것: 공통 설정, 정보, 보일 단축키 줄, 단축키 중계, 알림.</summary>
 public abstract class CommonSettingsHost(CommonSettings common, Func<HotkeyRelay?> relay, Action<string> notify)

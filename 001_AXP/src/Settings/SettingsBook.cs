@@ -58,33 +58,23 @@ public abstract class SettingsBook<TState>
         return state;
     }
 
-    // 다른 프로세스가 막 바꿔 끼우는 중이면 잠깐 뒤 다시: 읽지 못한 채 적으면 그쪽 값을 지운다.
+    // 없거나 읽지 못할 파일은 빈 책이다.
     Dictionary<string, string> ReadFile()
     {
         var saved = new Dictionary<string, string>();
-        for (int attempt = 1; ; attempt++)
+        try
         {
-            try
-            {
-                using var json = JsonDocument.Parse(File.ReadAllBytes(_path));
-                if (json.RootElement.ValueKind == JsonValueKind.Object)
-                    foreach (var p in json.RootElement.EnumerateObject())
-                        saved[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
-                return saved;
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < 5
-                                      && e is not (FileNotFoundException or DirectoryNotFoundException))
-            {
-                Thread.Sleep(20);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
-            {
-                return saved;
-            }
+            using var json = JsonDocument.Parse(File.ReadAllBytes(_path));
+            if (json.RootElement.ValueKind == JsonValueKind.Object)
+                foreach (var p in json.RootElement.EnumerateObject())
+                    saved[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
+        return saved;
     }
 
     // 임시 파일에 적고 바꿔 끼운다: 읽는 쪽이 반쯤 적힌 파일을 보지 않게.
+    // 적지 못하면 임시 파일을 지우고 부른 쪽에 그대로 알린다.
     void Save(Dictionary<string, string> saved, TState state)
     {
         foreach (var key in Dropped) saved.Remove(key);
@@ -94,23 +84,13 @@ public abstract class SettingsBook<TState>
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
             File.WriteAllText(temp, JsonSerializer.Serialize(saved, Indented));
-            for (int attempt = 1; ; attempt++)
-            {
-                try
-                {
-                    File.Move(temp, _path, true);
-                    return;
-                }
-                catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < 5)
-                {
-                    Thread.Sleep(20);
-                }
-            }
+            File.Move(temp, _path, true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             try { File.Delete(temp); }
             catch (Exception again) when (again is IOException or UnauthorizedAccessException) { }
+            throw;
         }
     }
 

@@ -4,7 +4,7 @@ using System.Windows.Media;
 
 namespace EVRARO;
 
-/// <summary>AX 도구들이 함께 쓰는 설정 창: 일반(캡처 폴더, 단축키 가져오기), 단축키, 도움말(단축키 표와 정보).</summary>
+/// <summary>AX 도구들이 함께 쓰는 설정 창: 일반(캡처 폴더, 단축키 가져오기), 단축키 · 정보(단축키 줄과 정보).</summary>
 public partial class SettingsWindow : Window
 {
     readonly CommonSettingsHost _host;
@@ -19,17 +19,15 @@ public partial class SettingsWindow : Window
     }
 
     public void ShowPage(SettingsPage page)
-        => (page switch { SettingsPage.Shortcuts => ShortcutsTab, SettingsPage.Help => HelpTab, _ => GeneralTab }).IsChecked = true;
+        => (page == SettingsPage.Help ? HelpTab : GeneralTab).IsChecked = true;
 
     void OnPageChecked(object sender, RoutedEventArgs e)
     {
         GeneralPage.Visibility = GeneralTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-        ShortcutsPage.Visibility = ShortcutsTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         HelpPage.Visibility = HelpTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-        SaveButton.Visibility = HelpTab.IsChecked == true ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    // 공통 설정의 지금 값으로 세 페이지를 채운다.
+    // 공통 설정의 지금 값으로 두 페이지를 채운다.
     void Fill()
     {
         var common = _host.Common;
@@ -38,17 +36,14 @@ public partial class SettingsWindow : Window
 
         _keys.Clear();
         ShortcutRowsPanel.Children.Clear();
-        HelpRowsPanel.Children.Clear();
         foreach (var group in _host.ShortcutRows.GroupBy(r => r.Group))
         {
             ShortcutRowsPanel.Children.Add(GroupTitle(group.Key));
-            HelpRowsPanel.Children.Add(GroupTitle(group.Key));
             foreach (var row in group)
             {
                 var box = new TextBox { Text = common.ShortcutFor(row.Id), Width = 180 };
                 _keys.Add((row, box));
                 ShortcutRowsPanel.Children.Add(Line(row.Label, box));
-                HelpRowsPanel.Children.Add(Line(row.Label, new TextBlock { Text = common.ShortcutFor(row.Id), Foreground = Brushes.White }));
             }
         }
 
@@ -70,12 +65,6 @@ public partial class SettingsWindow : Window
         return line;
     }
 
-    void OnBrowseCapture(object sender, RoutedEventArgs e)
-    {
-        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "캡처 폴더", InitialDirectory = CaptureBox.Text };
-        if (dialog.ShowDialog(this) == true) CaptureBox.Text = dialog.FolderName;
-    }
-
     // 공통 책에 적고, 이 도구의 단축키를 다시 잡고, 다른 AX 도구에 알린다.
     void OnSave(object sender, RoutedEventArgs e)
     {
@@ -85,7 +74,7 @@ public partial class SettingsWindow : Window
             string text = box.Text.Trim();
             if (text.Length > 0 && !ShortcutKey.TryParse(text, out _))
             {
-                ShowPage(SettingsPage.Shortcuts);
+                ShowPage(SettingsPage.Help);
                 box.Focus();
                 AxMessage.Tell(this, "단축키", $"{row.Label}: '{text}' 는 키로 읽을 수 없습니다", AxMessageIcon.Warning);
                 return;
@@ -93,8 +82,16 @@ public partial class SettingsWindow : Window
             keys[row.Id] = text;
         }
         var common = _host.Common;
-        common.SetShortcuts(keys);
-        common.SetGeneral(CaptureBox.Text.Trim(), ForceBox.IsChecked == true);
+        try
+        {
+            common.SetShortcuts(keys);
+            common.SetGeneral(CaptureBox.Text.Trim(), ForceBox.IsChecked == true);
+        }
+        catch (Exception x) when (x is IOException or UnauthorizedAccessException)
+        {
+            AxMessage.Tell(this, "설정", "설정을 저장하지 못했습니다 · " + x.Message, AxMessageIcon.Warning);
+            return;
+        }
         _host.Relay?.Reload();
         ToolSignal.Post(ToolSignalKind.SettingsChanged);
         Fill();

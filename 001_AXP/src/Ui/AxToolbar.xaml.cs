@@ -140,8 +140,6 @@ public partial class AxToolbar : UserControl
 
     void OnToolSwitch(object sender, RoutedEventArgs e) => Switch(1);
 
-    void OnToolSwitchTip(object sender, ToolTipEventArgs e) => ToolSwitch.ToolTip = "다음 도구 창 · " + KeyFor("tools.next");
-
     void OnMore(object sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu { PlacementTarget = MoreTab, Placement = PlacementMode.Bottom };
