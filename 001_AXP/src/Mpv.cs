@@ -276,7 +276,7 @@ public sealed class Mpv : IDisposable
     public Task<int> RestartVideoOutput()
     {
         _voSpelling = !_voSpelling;
-        return CommandInBackground("set", "vo", _voSpelling ? "gpu-next" : "gpu-next,gpu-next");
+        return CommandInBackground("set", "vo", _voSpelling ? "gpu-next,gpu-next" : "gpu-next");
     }
 
     private const int EventShutdown = 1;          // mpv_event_id.SHUTDOWN

@@ -206,7 +206,8 @@ public partial class PlayerWindow : Window
     private void SetAlwaysOnTop(bool on)
     {
         _alwaysOnTop = on;
-        PlayerHost.Player.SetPlayer(PlayerHost.Player.PlayerVolume, on);
+        try { PlayerHost.Player.SetPlayer(PlayerHost.Player.PlayerVolume, on); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         if (!_fullscreen)
         {
             Topmost = on;
