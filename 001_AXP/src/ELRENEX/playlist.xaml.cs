@@ -722,6 +722,8 @@ public partial class PlayList : UserControl
                 && e.Data.GetData(DataFormats.FileDrop) is string[] items)
             {
                 ClearDropTarget();
+                DropFrame.Visibility = Visibility.Collapsed;   // 여기서 처리하면 Chrome 의 OnFilesDrop 이 불리지 않는다
+                _incoming = -1;
                 _ = PlaceOutsideAsync(items, outside.Folder, FileDrag.FromOutside(e) == DragDropEffects.Move);
                 e.Handled = true;
             }
