@@ -225,9 +225,10 @@ public sealed class Mpv : IDisposable
     /// </summary>
     public Task<int> CommandInBackground(params string[] args)
     {
-        var h = Handle();
-        if (h == nint.Zero) return Task.FromResult(-1);
+        // 핸들을 보기 전에 세어 둔다 - 그사이 Dispose 가 와도 이 명령이 끝나기 전에는 핸들을 없애지 않는다
         Interlocked.Increment(ref _background);
+        var h = Handle();
+        if (h == nint.Zero) { Interlocked.Decrement(ref _background); return Task.FromResult(-1); }
         return Task.Run(() =>
         {
             try { return Run(h, args); }

@@ -90,9 +90,9 @@ public partial class PlayerWindow
         // 재생 목록이 열려도 화면을 덮지 않고 목록은 그 옆에 앉는다.
         const bool overlay = false;
         const bool onLeft = false;
-        PlaceFloat(window, _ =>
+        PlaceFloat(window, scale =>
         {
-            var width = Theme.Role("list.width", 330);
+            var width = Theme.Role("list.width", 330) * scale;
             var right = work.Right;
             var left = onLeft ? work.Left : overlay ? Math.Max(topLeft.X, right - width) : right - width;
             return new Rect(left, topLeft.Y + barTop, width,

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Xunit;
 
@@ -52,9 +53,9 @@ public sealed class UpdateTests : IDisposable
         }
     }
 
-    void Offer(string version, byte[] zip)
+    void Offer(string version, byte[] zip, byte[]? hashed = null)
     {
-        _files["AXP.json"] = JsonSerializer.SerializeToUtf8Bytes(new { version, url = "AXP.zip" });
+        _files["AXP.json"] = JsonSerializer.SerializeToUtf8Bytes(new { version, url = "AXP.zip", sha256 = Convert.ToHexString(SHA256.HashData(hashed ?? zip)) });
         _files["AXP.zip"] = zip;
     }
 
@@ -130,5 +131,22 @@ public sealed class UpdateTests : IDisposable
         Assert.False(_asked.TryTake(out _, TimeSpan.FromMilliseconds(300)));
         Assert.False(File.Exists(axTools + ".args"));
         Assert.False(File.Exists(CrashGuard.LogPath));
+    }
+
+    [Fact]
+    public void APackageThatDiffersFromTheFeedsHashIsNotHandedOff()
+    {
+        Offer("999.0", Zip(("ELRENEX.dll", "replaced")), hashed: Zip(("ELRENEX.dll", "new")));
+        var axTools = FakeExe(Path.Combine(ToolTable.Folder, "AXTools.exe"));
+
+        AppUpdate.CheckInBackground("AXP", silent: true, adminArgs: () => []);
+
+        Assert.True(_asked.TryTake(out _, TimeSpan.FromSeconds(5)));
+        Assert.True(_asked.TryTake(out var package, TimeSpan.FromSeconds(5)));
+        Assert.Equal("AXP.zip", package);
+        for (var i = 0; i < 100 && !File.Exists(CrashGuard.LogPath); i++) Thread.Sleep(50);
+        AppUpdate.ApplyOnExit();
+        Assert.Contains("SHA-256", File.ReadAllText(CrashGuard.LogPath));
+        Assert.False(File.Exists(axTools + ".args"));
     }
 }

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace EVRARO;
@@ -11,7 +12,8 @@ namespace EVRARO;
 /// <summary>
 /// 앱 쪽 업데이트: 백그라운드에서 피드에 더 새 빌드가 있는지 묻고 받아 두었다가, 끝날 때 AX Tools 에 넘긴다
 /// (설치와 다시 열기는 <see cref="UpdateFinish"/>). 피드 주소는 설정 폴더의 update-feed.txt 한 줄이고,
-/// 없으면 묻지 않는다. 피드는 주소/제품.json 에 {"version", "url"} 을 내놓는다(url 은 zip, 피드에 대한 상대 주소여도 된다).
+/// 없으면 묻지 않는다. 피드는 https(이 컴퓨터 안이면 http 도)로, 주소/제품.json 에 {"version", "url", "sha256"} 을 내놓는다
+/// (url 은 zip, 피드에 대한 상대 주소여도 된다). 받은 zip 의 SHA-256 이 피드와 다르면 깔지 않는다.
 /// </summary>
 public static class AppUpdate
 {
@@ -21,7 +23,7 @@ public static class AppUpdate
 
     static string FeedFile => Path.Combine(SettingsFolder.Default, "update-feed.txt");
 
-    sealed record Offer(string Version, string Url);
+    sealed record Offer(string Version, string Url, string? Sha256);
 
     /// <summary>
     /// 더 새 빌드가 있으면 받아 둔다. silent 면 새 것이 없거나 묻지 못했을 때 아무 말도 하지 않는다.
@@ -33,6 +35,8 @@ public static class AppUpdate
         {
             if (!File.Exists(FeedFile)) return;
             var feed = new Uri(File.ReadAllText(FeedFile).Trim().TrimEnd('/') + "/" + product + ".json");
+            if (feed.Scheme != Uri.UriSchemeHttps && !feed.IsLoopback)
+                throw new InvalidDataException("업데이트 피드는 https 주소여야 합니다: " + feed);
             var offer = JsonSerializer.Deserialize<Offer>(await Http.GetStringAsync(feed), JsonSerializerOptions.Web);
             if (offer is null || !Version.TryParse(offer.Version, out var version)
                 || version <= Assembly.GetEntryAssembly()?.GetName().Version)
@@ -41,6 +45,8 @@ public static class AppUpdate
                 return;
             }
             var package = await Http.GetByteArrayAsync(new Uri(feed, offer.Url));
+            if (!Convert.ToHexString(SHA256.HashData(package)).Equals(offer.Sha256, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException($"받은 {product} {version} 의 SHA-256 이 피드와 다릅니다");
             var folder = Path.Combine(SettingsFolder.Default, "update", product);
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             ZipFile.ExtractToDirectory(new MemoryStream(package), folder);

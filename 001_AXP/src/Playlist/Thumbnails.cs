@@ -20,7 +20,7 @@ public static partial class Thumbnails
         if (!File.Exists(video)) return null;
         if (File.Exists(file) && File.GetLastWriteTimeUtc(file) >= File.GetLastWriteTimeUtc(video)) return file;
 
-        var temp = Path.Combine(Folder, $"{Key(video)}-{pixels}.{Environment.ProcessId}.jpg");
+        var temp = Path.Combine(Folder, $"{Key(video)}-{pixels}.{Guid.NewGuid():N}.jpg");
         await Gate.WaitAsync(token);
         try
         {
