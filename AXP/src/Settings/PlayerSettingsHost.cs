@@ -1,5 +1,4 @@
 using System.Windows;
-using EVRARO;
 
 #pragma warning disable IDE0040
 
