@@ -55,8 +55,8 @@ public sealed class PlayerSettings(string? folder = null)
       state = state with { PlayerNormalize = normalize };
     if (bool.TryParse(saved.GetValueOrDefault("playlistOpen"), out var open))
       state = state with { PlaylistOpen = open };
-    if (bool.TryParse(saved.GetValueOrDefault("aiSubsAutoSave"), out var aiSaveOriginal))
-      state = state with { AiSubsAutoSave = aiSaveOriginal };
+    if (bool.TryParse(saved.GetValueOrDefault("aiSubsAutoSave"), out var autoSave))
+      state = state with { AiSubsAutoSave = autoSave };
     state = state with { Bounds = ShotSettings.ToRect(ParseFrame(saved.GetValueOrDefault("playerBounds"))) };
     if (Json<string[]>(saved, "playlistRoots") is { } folders)
       state = state with { PlaylistRoots = CleanRoots(folders.Select(SettingsFolder.FromStored)) };
