@@ -59,8 +59,8 @@ public static class PlayerHost
     static async Task ShotAsync(bool last)
     {
         _shot ??= new(SettingsFolderOverride);
-        string? died = await HotkeyActions.ShotAsync(Common, _shot, last, text => Window?.Notify(text));
-        if (died is not null) Window?.Notify(died);
+        string? failure = await HotkeyActions.ShotAsync(Common, _shot, last, text => Window?.Notify(text));
+        if (failure is not null) Window?.Notify(failure);
     }
 
     /// <summary>
