@@ -203,7 +203,7 @@ public static class PlayerHost
             new System.Windows.Interop.WindowInteropHelper(window).EnsureHandle());
         source?.AddHook((IntPtr _, int msg, IntPtr wParam, IntPtr lParam, ref bool _) =>
         {
-            if (msg == ToolSignal.Message && wParam.ToInt32() == 3 && lParam.ToInt32() != Environment.ProcessId)
+            if (msg == ToolSignal.Message && wParam.ToInt32() == (int)ToolSignalKind.SettingsChanged && lParam.ToInt32() != Environment.ProcessId)
                 window.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     Common.Reload();

@@ -152,7 +152,7 @@ public sealed class PlayerSettings(string? folder = null)
   public sealed record State(
     bool PlaylistThumbs = false,
     double PlaylistScale = 1.0,
-    double PlayerVolume = 0.8,
+    double PlayerVolume = DefaultPlayerVolume,
     bool PlayerTopmost = false,
     IReadOnlyList<string>? PlaylistRoots = null,
     string PlayerRepeat = PlayerRepeats.Off,
