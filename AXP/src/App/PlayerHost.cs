@@ -123,8 +123,7 @@ public static class PlayerHost
     /// </summary>
     public static void Receive(IReadOnlyList<string> paths, string? frame)
     {
-        var window = Show(null, null, frame);
-        window.ReceiveSent(paths);
+        Show(null, null, frame).ReceiveSent(paths);
     }
 
     /// <summary>
