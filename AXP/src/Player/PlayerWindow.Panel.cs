@@ -437,8 +437,8 @@ public partial class PlayerWindow
         nint handle = _mark == null ? IntPtr.Zero : new WindowInteropHelper(_mark).Handle;
         if (handle == IntPtr.Zero)
             return;
-        int style = GetWindowLong(handle, GwlExstyle);
-        SetWindowLong(handle, GwlExstyle, on ? style | WsExTransparent : style & ~WsExTransparent);
+        int style = GetWindowLong(handle, GWL_EXSTYLE);
+        SetWindowLong(handle, GWL_EXSTYLE, on ? style | WsExTransparent : style & ~WsExTransparent);
     }
 
     private void PlaceMark()

@@ -184,7 +184,7 @@ public partial class PlayerWindow
         _seekMark.SourceInitialized += (_, _) =>
         {
             var hwnd = new System.Windows.Interop.WindowInteropHelper(_seekMark).Handle;
-            SetWindowLong(hwnd, -20, GetWindowLong(hwnd, -20) | 0x20);
+            SetWindowLong(hwnd, GWL_EXSTYLE, GetWindowLong(hwnd, GWL_EXSTYLE) | WsExTransparent);
         };
         _seekMarkHold.Tick += (_, _) =>
         {
