@@ -252,16 +252,16 @@ public partial class PlayerWindow : Window
         int count = (int)(_mpv.GetDouble("track-list/count") ?? 0);
         for (int n = 0; n < count; n++)
         {
-            string p = "track-list/" + n.ToString(CultureInfo.InvariantCulture) + "/";
-            long id = (long)(_mpv.GetDouble(p + "id") ?? 0);
-            double? ff = _mpv.GetDouble(p + "ff-index");
-            found.Add(new Track(id, _mpv.GetString(p + "type") ?? "",
-                Text("title"), Text("lang"), _mpv.GetString(p + "codec"),
-                _mpv.GetString(p + "external") == "yes", Text("external-filename"),
+            string prefix = "track-list/" + n.ToString(CultureInfo.InvariantCulture) + "/";
+            long id = (long)(_mpv.GetDouble(prefix + "id") ?? 0);
+            double? ff = _mpv.GetDouble(prefix + "ff-index");
+            found.Add(new Track(id, _mpv.GetString(prefix + "type") ?? "",
+                Text("title"), Text("lang"), _mpv.GetString(prefix + "codec"),
+                _mpv.GetString(prefix + "external") == "yes", Text("external-filename"),
                 ff is { } v ? (int)v : null));
             continue;
 
-            string? Text(string name) => StringOf(_mpv.GetString(p + name));
+            string? Text(string name) => StringOf(_mpv.GetString(prefix + name));
         }
         return found;
     }
@@ -297,7 +297,7 @@ public partial class PlayerWindow : Window
 
         if (_aiOn) StopAiSubs();
 
-        long? actual = id is { } value2 ? (_styledSubs.TryGetValue(value2, out var mapped) ? mapped : value2) : (long?)null;
+        long? actual = id is { } logical ? (_styledSubs.TryGetValue(logical, out var mapped) ? mapped : logical) : (long?)null;
         _mpv.Set("sid", actual?.ToString(CultureInfo.InvariantCulture) ?? "no");
         _subsOff = id is null;
         Osd(id is null ? "자막 끔" : "자막 · " + TrackName(wanted), 1200);
