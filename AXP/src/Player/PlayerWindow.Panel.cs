@@ -72,9 +72,8 @@ public partial class PlayerWindow
             case "repeat":
                 Header("반복 재생");
                 (string Mode, string Label)[] modes = [("off", "사용 안 함"), ("sequential", "순차 재생 · 끝나면 다음 파일"), ("all", "전체 반복 · 목록 반복")];
-                foreach (var entry in modes)
+                foreach (var (mode, label) in modes)
                 {
-                    var (mode, label) = entry;
                     Choice(label, _repeat == mode, () => SetRepeat(mode));
                 }
                 break;

@@ -111,14 +111,13 @@ public partial class PlayerWindow : Window
 
     static Border MarkGrip()
     {
-        var grip = new Border
+        return new Border
         {
             Width = MarkGripWidth,
             Background = Brushes.Transparent,
             Cursor = Cursors.SizeWE,
             Child = new Rectangle { Width = 3, Height = MarkHeight, Fill = MarkYellow, RadiusX = 1, RadiusY = 1, VerticalAlignment = VerticalAlignment.Center }
         };
-        return grip;
     }
 
     void InitMarkDrag()
