@@ -286,7 +286,7 @@ public partial class PlayerWindow
         _previewImage = new System.Windows.Controls.Image { Stretch = System.Windows.Media.Stretch.UniformToFill };
         _previewFrame = new System.Windows.Controls.Border
         {
-            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)HTBOTTOMLEFT, (byte)HTBOTTOMLEFT, (byte)HTBOTTOMLEFT)),
+            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x10, 0x10, 0x10)),
             Child = _previewImage,
             ClipToBounds = true,
         };
