@@ -142,11 +142,11 @@ public partial class PlayerWindow : Window
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 
-    void OnClockTick(object? a, EventArgs b) => SyncClock();
+    void OnClockTick(object? sender, EventArgs e) => SyncClock();
 
-    void OnHideTick(object? a, EventArgs b) => HideControls(false);
+    void OnHideTick(object? sender, EventArgs e) => HideControls(false);
 
-    void OnTrimTick(object? a, EventArgs b)
+    void OnTrimTick(object? sender, EventArgs e)
     {
         _trimTimer.Stop();
         TrimWorkingSet();
@@ -161,7 +161,7 @@ public partial class PlayerWindow : Window
             _alwaysOnTop));
     }
 
-    void OnPendingOpen(object? a, EventArgs b)
+    void OnPendingOpen(object? sender, EventArgs e)
     {
         if (_pending is { } next)
         {
@@ -170,13 +170,13 @@ public partial class PlayerWindow : Window
         }
     }
 
-    void OnHandleReady(object? a, EventArgs b)
+    void OnHandleReady(object? sender, EventArgs e)
     {
         HwndSource.FromHwnd(new WindowInteropHelper(this).Handle)?.AddHook(WindowProc);
         PlayerHost.AttachSignals(this);
     }
 
-    void OnWindowStateChanged(object? a, EventArgs b)
+    void OnWindowStateChanged(object? sender, EventArgs e)
     {
         Trace(() => $"창 상태 {WindowState} · 창 {WindowRectText(HandleOf(this))}");
         UpdateMaximizeGlyph();
@@ -187,39 +187,39 @@ public partial class PlayerWindow : Window
         }
     }
 
-    void OnPlaceNeeded(object? a, EventArgs b) => PlaceControls();
+    void OnPlaceNeeded(object? sender, EventArgs e) => PlaceControls();
 
-    void OnBodySizeChanged(object? a, SizeChangedEventArgs e)
+    void OnBodySizeChanged(object? sender, SizeChangedEventArgs e)
     {
         ScaleBar(e.NewSize.Height);
         PlaceControls();
     }
 
-    void OnWindowLoaded(object? a, RoutedEventArgs b)
+    void OnWindowLoaded(object? sender, RoutedEventArgs e)
     {
         CreateControls();
     }
 
-    void OnBarSizeChanged(object? a, SizeChangedEventArgs b)
+    void OnBarSizeChanged(object? sender, SizeChangedEventArgs e)
     {
         FoldBar();
     }
 
-    void OnToolbarLoaded(object? a, RoutedEventArgs b) => WhitenToolbar();
+    void OnToolbarLoaded(object? sender, RoutedEventArgs e) => WhitenToolbar();
 
-    void OnMouseLeftWindow(object? a, MouseEventArgs b) => LeaveIfOutside();
+    void OnMouseLeftWindow(object? sender, MouseEventArgs e) => LeaveIfOutside();
 
-    void OnWindowDeactivated(object? a, EventArgs b)
+    void OnWindowDeactivated(object? sender, EventArgs e)
     {
         Trace(() => "앞 창 내줌");
         LeaveSoon();
     }
 
-    void OnActivatedKeepFocus(object? a, EventArgs b) => KeepKeyFocusSoon(this);
+    void OnActivatedKeepFocus(object? sender, EventArgs e) => KeepKeyFocusSoon(this);
 
-    void OnActivatedTrace(object? a, EventArgs b) => Trace(() => "앞 창 됨");
+    void OnActivatedTrace(object? sender, EventArgs e) => Trace(() => "앞 창 됨");
 
-    void OnActivatedRaise(object? a, EventArgs b)
+    void OnActivatedRaise(object? sender, EventArgs e)
     {
         // 전체 화면에서 내려 두었던 창을 다시 맨 위로 올린다.
         if (_fullscreen && _loweredInFullscreen)
@@ -230,7 +230,7 @@ public partial class PlayerWindow : Window
         }
     }
 
-    void OnMouseKeyHint(object? a, MouseEventArgs b)
+    void OnMouseKeyHint(object? sender, MouseEventArgs e)
     {
         if (_fullscreen && !IsActive && !OwnsForeground() && !_keyHintShown)
         {
@@ -239,9 +239,9 @@ public partial class PlayerWindow : Window
         }
     }
 
-    void OnRestingMarkPress(object? a, MouseButtonEventArgs b) => DismissRestingMark();
+    void OnRestingMarkPress(object? sender, MouseButtonEventArgs e) => DismissRestingMark();
 
-    void OnOutsidePress(object? a, MouseButtonEventArgs e) => CloseSettingsOnOutside(e, true);
+    void OnOutsidePress(object? sender, MouseButtonEventArgs e) => CloseSettingsOnOutside(e, true);
 
     void OpenPath(string path) => Open(path, null, false);
 
@@ -255,7 +255,7 @@ public partial class PlayerWindow : Window
         return Sessions.SendMenu(paths);
     }
 
-    void OnNotify(object? a, string text) => Notify(text);
+    void OnNotify(object? sender, string text) => Notify(text);
 
     /// <summary>이름·단축키·사용 가능·눌림표를 가진 메뉴 한 줄.</summary>
     internal static System.Windows.Controls.MenuItem Item(string header, string gesture,
