@@ -66,7 +66,6 @@ public partial class PlayerWindow : Window
     static readonly nint HWND_TOPMOST = new(-1);
     static readonly nint HWND_NOTOPMOST = new(-2);
     const int GWL_EXSTYLE = -20;
-    const int GwlExstyle = GWL_EXSTYLE;
     const int WS_EX_NOACTIVATE = 0x08000000;
     const int WS_EX_TOOLWINDOW = 0x00000080;
     const int WsExTransparent = 0x00000020;
