@@ -109,7 +109,7 @@ public partial class PlayerWindow
         var scale = VisualTreeHelper.GetDpi(hwnd == IntPtr.Zero ? this : window).DpiScaleX;
         var pos = place(scale);
         if (hwnd == IntPtr.Zero) { var d = VisualTreeHelper.GetDpi(this); window.Left = pos.X / d.DpiScaleX; window.Top = pos.Y / d.DpiScaleY; window.Width = pos.Width / d.DpiScaleX; window.Height = pos.Height / d.DpiScaleY; return; }
-        const uint Flags = 0x0004 | 0x0010 | 0x0200; // SWP_NOZORDER | SWP_NOACTIVATE | SWP_NOOWNERZORDER
+        const uint Flags = 0x0004 | SWP_NOACTIVATE | 0x0200; // SWP_NOZORDER | SWP_NOACTIVATE | SWP_NOOWNERZORDER
         for (var pass = 0; pass < 2; pass++)
         {
             SetWindowPos(hwnd, IntPtr.Zero,
@@ -193,7 +193,7 @@ public partial class PlayerWindow
         {
             TopDock.Visibility = Visibility.Visible;
             Topmost = _alwaysOnTop;
-            SetWindowPos(hwnd, _alwaysOnTop ? HWND_TOPMOST : HWND_NOTOPMOST, 0, 0, 0, 0, 0x0013); // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE
+            SetWindowPos(hwnd, _alwaysOnTop ? HWND_TOPMOST : HWND_NOTOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
             if (_top is not null && _bottom is not null) _top.Topmost = _bottom.Topmost = _alwaysOnTop;
             if (_mark is not null) _mark.Topmost = _alwaysOnTop;
             ResizeMode = ResizeMode.CanResizeWithGrip;
@@ -397,7 +397,7 @@ public partial class PlayerWindow
         if (OwnsForeground()) return;
         if (_fullscreen && SameMonitorAsForeground())
         {
-            SetWindowPos(HandleOf(this), HWND_NOTOPMOST, 0, 0, 0, 0, 0x0013); // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE
+            SetWindowPos(HandleOf(this), HWND_NOTOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
             _loweredInFullscreen = true;
         }
         CloseSettingsPanel();

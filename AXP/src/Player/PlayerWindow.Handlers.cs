@@ -225,8 +225,7 @@ public partial class PlayerWindow : Window
         if (_fullscreen && _loweredInFullscreen)
         {
             _loweredInFullscreen = false;
-            // HWND_TOPMOST, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE
-            SetWindowPos(HandleOf(this), new nint(-1), 0, 0, 0, 0, 19);
+            SetWindowPos(HandleOf(this), HWND_TOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
         }
     }
 

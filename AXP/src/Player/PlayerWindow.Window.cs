@@ -378,12 +378,12 @@ namespace EVRARO
 
         nint FloatProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
         {
-            if (msg == 0x0084 /* WM_NCHITTEST */)
+            if (msg == WM_NCHITTEST)
             {
                 int edge = EdgeHit(lParam);
                 if (edge != 0) { handled = true; return edge; }
             }
-            if (msg == 0x0084 && hwnd == HandleOf(_bottom) && InFade(lParam))
+            if (msg == WM_NCHITTEST && hwnd == HandleOf(_bottom) && InFade(lParam))
             { handled = true; return -1; }
             if (msg == 0x00A1 /* WM_NCLBUTTONDOWN */)
             {

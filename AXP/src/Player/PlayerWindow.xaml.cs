@@ -395,7 +395,7 @@ public partial class PlayerWindow
                 if (_fullscreen && _loweredInFullscreen)
                 {
                     _loweredInFullscreen = false;
-                    SetWindowPos(HandleOf(this), new IntPtr(-1), 0, 0, 0, 0,
+                    SetWindowPos(HandleOf(this), HWND_TOPMOST, 0, 0, 0, 0,
                         SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
                 }
             };
