@@ -433,11 +433,9 @@ public partial class PlayerWindow
             {
                 CommonSettings common = PlayerHost.Common;
                 common.Reload();
-                var now = DateTime.Now;
-                string folder = Path.Combine(common.ShotCaptureDirectory, EVRARO.Shot.ShotTaker.DayFolder(now));
-                var position = CurrentPosition;
+                string folder = Path.Combine(common.ShotCaptureDirectory, EVRARO.Shot.ShotTaker.DayFolder(DateTime.Now));
                 string stem = $"{Path.GetFileNameWithoutExtension(_path)} "
-                    + position.ToString(@"hh\-mm\-ss\.fff", System.Globalization.CultureInfo.InvariantCulture);
+                    + CurrentPosition.ToString(@"hh\-mm\-ss\.fff", System.Globalization.CultureInfo.InvariantCulture);
                 string temp = Path.Combine(folder, $".{Guid.NewGuid():N}.png");
                 string? path = null;
                 try

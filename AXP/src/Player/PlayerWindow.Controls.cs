@@ -166,8 +166,7 @@ public partial class PlayerWindow
         var hwnd = new WindowInteropHelper(this).Handle;
         if (_fullscreen)
         {
-            var monitor = System.Windows.Forms.Screen.FromHandle(hwnd);
-            var screen = monitor.Bounds;
+            var screen = System.Windows.Forms.Screen.FromHandle(hwnd).Bounds;
             _placementBeforeFullscreen = new WindowPlacement { Length = Marshal.SizeOf<WindowPlacement>() };
             _hasPlacementBeforeFullscreen = GetWindowPlacement(hwnd, ref _placementBeforeFullscreen);
             Trace(() => $"전체 화면 들어감 · 부른 곳 {from} · 창 {WindowRectText(hwnd)} · 상태 {WindowState} · 고른 모니터 {screen.X},{screen.Y} {screen.Width}x{screen.Height}");
@@ -305,8 +304,7 @@ public partial class PlayerWindow
         var screen = Screen.PointToScreen(new Point(0, 0));
         var right = Screen.PointToScreen(new Point(Screen.ActualWidth, Screen.ActualHeight));
         var width = Math.Max(right.X - screen.X, 1);
-        var above = TopDockHeight();
-        Fit(_top, above, screen.X, width, top: screen.Y);
+        Fit(_top, TopDockHeight(), screen.X, width, top: screen.Y);
         Fit(_bottom, BottomDockHeight(), screen.X, width, bottom: right.Y);
         LiftSubtitles();
         PlaceList();

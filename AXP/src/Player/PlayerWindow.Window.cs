@@ -142,8 +142,7 @@ namespace EVRARO
             desiredWidth = scale is null
                 ? Math.Max(Screen.ActualWidth, 1)
                 : filePixels.X * scale.Value;
-            double desiredMaximumWidth = work.Width;
-            var width = Math.Min(desiredWidth, desiredMaximumWidth);
+            var width = Math.Min(desiredWidth, work.Width);
             double desiredHeight = width / fileAspect;
             if (desiredHeight > work.Height)
             {
