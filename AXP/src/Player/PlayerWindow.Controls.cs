@@ -301,11 +301,11 @@ public partial class PlayerWindow
     {
         if (_top is null || _bottom is null || !IsLoaded || WindowState == WindowState.Minimized || PresentationSource.FromVisual(this) is null) return;
         if (_moving) { PlaceList(); return; }
-        var screen = Screen.PointToScreen(new Point(0, 0));
-        var right = Screen.PointToScreen(new Point(Screen.ActualWidth, Screen.ActualHeight));
-        var width = Math.Max(right.X - screen.X, 1);
-        Fit(_top, TopDockHeight(), screen.X, width, top: screen.Y);
-        Fit(_bottom, BottomDockHeight(), screen.X, width, bottom: right.Y);
+        var topLeft = Screen.PointToScreen(new Point(0, 0));
+        var bottomRight = Screen.PointToScreen(new Point(Screen.ActualWidth, Screen.ActualHeight));
+        var width = Math.Max(bottomRight.X - topLeft.X, 1);
+        Fit(_top, TopDockHeight(), topLeft.X, width, top: topLeft.Y);
+        Fit(_bottom, BottomDockHeight(), topLeft.X, width, bottom: bottomRight.Y);
         LiftSubtitles();
         PlaceList();
         RepositionPopups();

@@ -54,7 +54,7 @@ public partial class PlayerWindow : Window
     void PaintPlayedSegment(double left, double right, double top, double thick, double played,
         ref int shown)
     {
-        double arriving = played * 0.8, hue = 0;
+        double arriving = played * 0.8, y = 0;
         if (right <= arriving || played <= 0)
         {
             PaintSegment(left, right, top, thick, SeekRed, ref shown);
@@ -78,8 +78,8 @@ public partial class PlayerWindow : Window
             _seekGradients[shown] = fill = new LinearGradientBrush(
                 stops, new Point(0, 0), new Point(1, 0)) { MappingMode = BrushMappingMode.Absolute };
         }
-        fill.StartPoint = new Point(arriving - left, hue);
-        fill.EndPoint = new Point(played - left, hue);
+        fill.StartPoint = new Point(arriving - left, y);
+        fill.EndPoint = new Point(played - left, y);
         PaintSegment(left, right, top, thick, fill, ref shown);
     }
 
