@@ -30,7 +30,6 @@ using ContextMenu = System.Windows.Controls.ContextMenu;
 using TextBlock = System.Windows.Controls.TextBlock;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using Timer = System.Windows.Threading.DispatcherTimer;
 
 namespace EVRARO;
 

@@ -14,7 +14,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using MediaImage = System.Windows.Controls.Image;
 
 namespace EVRARO;
 
