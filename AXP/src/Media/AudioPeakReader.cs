@@ -118,15 +118,15 @@ public static class AudioPeakReader
         catch { return ""; }
     }
 
-    internal static string Describe(IReadOnlyDictionary<string, string?> v, string extension, long bytes)
+    internal static string Describe(IReadOnlyDictionary<string, string?> values, string extension, long bytes)
     {
-        string? S(string key) { return v.TryGetValue(key, out var value) && value is not "" and not "N/A" and not "0" ? value : null; }
+        string? Field(string key) { return values.TryGetValue(key, out var value) && value is not "" and not "N/A" and not "0" ? value : null; }
         var parts = new List<string>();
         string format = extension.TrimStart('.').ToUpperInvariant();
         if (format.Length > 0) parts.Add(format);
-        string codec = S("codec_name") ?? "";
-        string? bits = S("bits_per_raw_sample") ?? S("bits_per_sample");
-        long bitrate = long.TryParse(S("bit_rate") ?? "", NumberStyles.Integer, CultureInfo.InvariantCulture, out long value) ? value : 0;
+        string codec = Field("codec_name") ?? "";
+        string? bits = Field("bits_per_raw_sample") ?? Field("bits_per_sample");
+        long bitrate = long.TryParse(Field("bit_rate") ?? "", NumberStyles.Integer, CultureInfo.InvariantCulture, out long value) ? value : 0;
         if (codec.StartsWith("pcm_", StringComparison.Ordinal))
         {
             bool floating = codec.Contains("_f", StringComparison.Ordinal);
@@ -139,9 +139,9 @@ public static class AudioPeakReader
             else if (bitrate > 0) text += $" {bitrate / 1000} kbps";
             parts.Add(text);
         }
-        if (int.TryParse(S("sample_rate"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int rate))
+        if (int.TryParse(Field("sample_rate"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int rate))
             parts.Add(rate % 1000 == 0 ? $"{rate / 1000} kHz" : $"{rate / 1000.0:0.0##} kHz");
-        if (int.TryParse(S("channels"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int channels))
+        if (int.TryParse(Field("channels"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int channels))
             parts.Add(channels switch { 1 => "모노", 2 => "스테레오", var n => $"{n}채널" });
         if (bytes > 0)
             parts.Add(bytes >= 1_073_741_824 ? $"{bytes / 1_073_741_824.0:0.0} GB" : bytes >= 1_048_576 ? $"{bytes / 1_048_576.0:0.0} MB" : $"{Math.Max(1, bytes / 1024)} KB");

@@ -142,7 +142,7 @@ public sealed class Mpv : IDisposable
             Check(mpv_initialize(_handle), "mpv_initialize");
 
             // 오류만 받는다 - verbose 는 매 프레임이라 로그만으로도 부하
-            mpv_request_log_messages(_handle, U("error"));
+            mpv_request_log_messages(_handle, Utf8("error"));
         }
         catch
         {
@@ -156,7 +156,7 @@ public sealed class Mpv : IDisposable
     }
 
     private void SetOption(string name, string value)
-        => Check(mpv_set_option_string(_handle, U(name), U(value)), "옵션 " + name + "=" + value);
+        => Check(mpv_set_option_string(_handle, Utf8(name), Utf8(value)), "옵션 " + name + "=" + value);
 
     #region 속성
 
@@ -166,7 +166,7 @@ public sealed class Mpv : IDisposable
     public void Observe(string name, int format, ulong replyId = 0)
     {
         var h = Handle();
-        if (h != nint.Zero) mpv_observe_property(h, replyId, U(name), format);
+        if (h != nint.Zero) mpv_observe_property(h, replyId, Utf8(name), format);
     }
 
     public void Unobserve(ulong id)
@@ -180,7 +180,7 @@ public sealed class Mpv : IDisposable
     public void Set(string name, string value)
     {
         var h = Handle();
-        if (h != nint.Zero) mpv_set_property_string(h, U(name), U(value));
+        if (h != nint.Zero) mpv_set_property_string(h, Utf8(name), Utf8(value));
     }
 
     public void Set(string name, bool value) => Set(name, value ? "yes" : "no");
@@ -191,7 +191,7 @@ public sealed class Mpv : IDisposable
     {
         var h = Handle();
         if (h == nint.Zero) return null;
-        var p = mpv_get_property_string(h, U(name));
+        var p = mpv_get_property_string(h, Utf8(name));
         if (p == nint.Zero) return null;
         try { return Marshal.PtrToStringUTF8(p); }
         finally { mpv_free(p); }
@@ -200,13 +200,13 @@ public sealed class Mpv : IDisposable
     public double? GetDouble(string name)
     {
         var h = Handle();
-        return h != nint.Zero && mpv_get_property(h, U(name), FormatDouble, out double v) >= 0 ? v : null;
+        return h != nint.Zero && mpv_get_property(h, Utf8(name), FormatDouble, out double v) >= 0 ? v : null;
     }
 
     public bool? GetFlag(string name)
     {
         var h = Handle();
-        return h != nint.Zero && mpv_get_property(h, U(name), FormatFlag, out int v) >= 0 ? v != 0 : null;
+        return h != nint.Zero && mpv_get_property(h, Utf8(name), FormatFlag, out int v) >= 0 ? v != 0 : null;
     }
 
     #endregion
@@ -243,7 +243,7 @@ public sealed class Mpv : IDisposable
         {
             for (var i = 0; i < args.Length; i++)
             {
-                var bytes = U(args[i]);
+                var bytes = Utf8(args[i]);
                 ptrs[i] = Marshal.AllocHGlobal(bytes.Length);
                 Marshal.Copy(bytes, 0, ptrs[i], bytes.Length);
             }
@@ -440,5 +440,5 @@ public sealed class Mpv : IDisposable
         if (result < 0) throw new InvalidOperationException(what + ": " + ErrorText(result));
     }
 
-    private static byte[] U(string text) => Encoding.UTF8.GetBytes(text + "\0");
+    private static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text + "\0");
 }

@@ -38,7 +38,7 @@ public static class WavPeaks
             foreach (var l in min.Concat(max).Concat(sq)) l.Clear();
             clock.Restart();
          }
-         var best = new float[channels];
+         var lowest = new float[channels];
          var peak = new float[channels];
          var energy = new double[channels];
          for (long k = 0; k < buckets; k++)
@@ -48,21 +48,21 @@ public static class WavPeaks
             long hi = Math.Min(total, (long)Math.Floor((k + 1) * perBucket));
             int want = (int)Math.Min(Math.Max(1, hi - lo), window);
             int got = RandomAccess.Read(handle, scratch.AsSpan(0, want * wav.BlockAlign), wav.DataOffset + lo * wav.BlockAlign) / wav.BlockAlign;
-            Array.Clear(best); Array.Clear(peak); Array.Clear(energy);
+            Array.Clear(lowest); Array.Clear(peak); Array.Clear(energy);
             for (int f = 0; f < got; f++)
             {
                int at = f * wav.BlockAlign;
                for (int ch = 0; ch < channels; ch++)
                {
                   float y = Sample(scratch, at + Math.Min(ch, wav.Channels - 1) * wav.Bytes, wav);
-                  if (y < best[ch]) best[ch] = y;
+                  if (y < lowest[ch]) lowest[ch] = y;
                   if (y > peak[ch]) peak[ch] = y;
                   energy[ch] += y * y;
                }
             }
             for (int ch = 0; ch < channels; ch++)
             {
-               min[ch].Add(best[ch]); max[ch].Add(peak[ch]);
+               min[ch].Add(lowest[ch]); max[ch].Add(peak[ch]);
                sq[ch].Add(got > 0 ? (float)(energy[ch] / got) : 0);
             }
             if (clock.ElapsedMilliseconds >= 60) Flush();
@@ -84,7 +84,7 @@ public static class WavPeaks
       string magic = System.Text.Encoding.ASCII.GetString(head, 0, 4);
       if (magic is not ("RIFF" or "RF64") || System.Text.Encoding.ASCII.GetString(head, 8, 4) != "WAVE") return null;
       long at = 12, data = -1, dataSize64 = -1;
-      int format = 0, channels = 0, rate = 0, valid = 0, bits = 0;
+      int format = 0, channels = 0, rate = 0, blockAlign = 0, bits = 0;
       var id = new byte[8];
       while (at + 8 <= size)
       {
@@ -105,7 +105,7 @@ public static class WavPeaks
             format = BitConverter.ToUInt16(f, 0);
             channels = BitConverter.ToUInt16(f, 2);
             rate = BitConverter.ToInt32(f, 4);
-            valid = BitConverter.ToUInt16(f, 12);
+            blockAlign = BitConverter.ToUInt16(f, 12);
             bits = BitConverter.ToUInt16(f, 14);
             if (format == 0xFFFE && f.Length >= 26) format = BitConverter.ToUInt16(f, 24);  // subtype
          }
@@ -115,10 +115,10 @@ public static class WavPeaks
             length = Math.Min(length, size - body);
             int bytes = bits / 8;
             bool floatSub = format == 3;
-            if (channels <= 0 || rate <= 0 || bytes <= 0 || valid < channels * bytes) return null;
+            if (channels <= 0 || rate <= 0 || bytes <= 0 || blockAlign < channels * bytes) return null;
             bool pcm = format == 1 && bits is 8 or 16 or 24 or 32;
             if (!pcm && !(floatSub && bits == 32)) return null;
-            return new Header(channels, rate, valid, bytes, floatSub, body, length);
+            return new Header(channels, rate, blockAlign, bytes, floatSub, body, length);
          }
          at = body + length + (length & 1);                        // chunks pad to even
       }

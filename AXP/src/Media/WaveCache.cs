@@ -14,8 +14,8 @@ public static class WaveCache
          var info = new FileInfo(path);
          if (!info.Exists) return null;
          var key = $"{Version}|{Path.GetFullPath(path).ToUpperInvariant()}|{info.Length}|{info.LastWriteTimeUtc.Ticks}|{channels}|{perBucket}";
-         string h = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key)))[..32];
-         return Path.Combine(folder, h + ".wave");
+         string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(key)))[..32];
+         return Path.Combine(folder, hash + ".wave");
       }
       catch (Exception) { return null; }
    }

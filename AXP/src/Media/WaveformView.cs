@@ -282,9 +282,9 @@ public sealed class WaveformView : FrameworkElement
             var rmsOutline = Shape(rmsUpper, rmsLower);
             dc.DrawGeometry(RestPeak, null, outline);
             dc.DrawGeometry(RestRms, null, rmsOutline);
-            var tone = peaks.Channels > 1;
-            played.DrawGeometry(tone ? StereoPeak : MonoPeak, null, outline);
-            played.DrawGeometry(tone ? StereoRms : MonoRms, null, rmsOutline);
+            var stereo = peaks.Channels > 1;
+            played.DrawGeometry(stereo ? StereoPeak : MonoPeak, null, outline);
+            played.DrawGeometry(stereo ? StereoRms : MonoRms, null, rmsOutline);
         }
 
         if (peaks.Done || _status.Length <= 0) return;
@@ -355,9 +355,9 @@ public sealed class WaveformView : FrameworkElement
         var area = _area;
         dc.DrawLine(Hover, new Point(Math.Round(at) + 0.5, area.Top), new Point(Math.Round(at) + 0.5, area.Bottom)); // 가로 1결
         var label = Make(Format(SecondsAt(at, area), Seconds(), true), Mono, 11, Title, Dpi);
-        var at2 = Math.Clamp(at - label.Width / 2, area.Left, area.Right - label.Width);
-        dc.DrawRoundedRectangle(Bubble, null, new Rect(at2 - 6, area.Top - LabelWidth, label.Width + 12, 18), 3, 3);
-        dc.DrawText(label, new Point(at2, area.Top - 20));
+        var left = Math.Clamp(at - label.Width / 2, area.Left, area.Right - label.Width);
+        dc.DrawRoundedRectangle(Bubble, null, new Rect(left - 6, area.Top - LabelWidth, label.Width + 12, 18), 3, 3);
+        dc.DrawText(label, new Point(left, area.Top - 20));
     }
 
     bool InWave(Point p)
