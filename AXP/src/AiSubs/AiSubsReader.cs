@@ -157,8 +157,8 @@ internal sealed partial class AiSubsReader : IDisposable
                 var bytes = new byte[buffer.Length * 2];
                 var count = 0;                       // samples waiting after the last request
                 var audioAt = from;                  // where the samples being held begin
-                var stream = false;                  // the decoder has reached the end of the file
-                var wait = NextCovered(from);
+                var ended = false;                   // the decoder has reached the end of the file
+                var until = NextCovered(from);
 
                 while (!stop.IsCancellationRequested)
                 {
@@ -174,13 +174,13 @@ internal sealed partial class AiSubsReader : IDisposable
                     // Well ahead of the playhead there is time for longer windows; close to it,
                     // short ones come back sooner.
                     var focus = audioAt - Playhead > ShortWindow ? LeadWindow : ShortWindow;
-                    var remaining = wait - audioAt;
+                    var remaining = until - audioAt;
                     var need = AiSubsCuts.WindowSize(focus, remaining);
 
-                    while (count < need && !stream)
+                    while (count < need && !ended)
                     {
                         var read = await source.ReadAtLeastAsync(bytes.AsMemory(count * 2, (need - count) * 2), (need - count) * 2, false, cutting.Token);
-                        stream = read < (need - count) * 2;
+                        ended = read < (need - count) * 2;
                         Buffer.BlockCopy(bytes, count * 2, buffer, count * 2, read);
                         count += read / 2;
                     }
@@ -192,7 +192,7 @@ internal sealed partial class AiSubsReader : IDisposable
                     }
 
                     var windowSize = remaining <= focus ? Math.Min(count, need)
-                        : stream && count < need ? count
+                        : ended && count < need ? count
                         : AiSubsCuts.Quietest(buffer, count, need * 2 / 3, need);
                     await RecogniseAsync(buffer, windowSize, audioAt, stop);
 
@@ -202,10 +202,10 @@ internal sealed partial class AiSubsReader : IDisposable
                     Array.Copy(buffer, windowSize, buffer, 0, count - windowSize);
                     count -= windowSize;
                     if (Environment.TickCount64 - _savedAt > SaveEveryMs) SavePartial();
-                    if (audioAt >= wait - Margin) break;
+                    if (audioAt >= until - Margin) break;
                     // The decoder ended before the next read stretch was reached — that is where
                     // the sound runs out.
-                    if (stream && count == 0)
+                    if (ended && count == 0)
                     {
                         await MarkEndAsync(process, complaints, audioAt, stop);
                         break;
@@ -240,9 +240,9 @@ internal sealed partial class AiSubsReader : IDisposable
     /// <summary>The playhead is now well away from where the buffered sound begins.</summary>
     private bool Jumped(double at)
     {
-        var playhead = FirstGap(Playhead);
-        if (playhead >= _end - Margin) return false;   // already read — nothing to drop
-        return playhead > at + MaxLag || playhead < at - MaxLag;
+        var gap = FirstGap(Playhead);
+        if (gap >= _end - Margin) return false;   // already read — nothing to drop
+        return gap > at + MaxLag || gap < at - MaxLag;
     }
 
     /// <summary>The first place at or after a time that needs reading.</summary>
