@@ -72,7 +72,6 @@ internal static class AiSubsCuts
     /// <summary>Headerless 16-bit mono samples wrapped as WAV, for hearing one sentence again.</summary>
     public static byte[] Wav(short[] pcm, int count)
     {
-        const int rate = Rate;
         var data = count * 2;
         var wav = new byte[44 + data];
         using (var stream = new MemoryStream(wav))
@@ -84,8 +83,8 @@ internal static class AiSubsCuts
             writer.Write(16);
             writer.Write((short)1);
             writer.Write((short)1);
-            writer.Write(rate);
-            writer.Write(rate * 2);
+            writer.Write(Rate);
+            writer.Write(Rate * 2);
             writer.Write((short)2);
             writer.Write((short)16);
             writer.Write("data"u8);

@@ -11,13 +11,13 @@ internal static class AiSubsOverlay
     public static string Events(string text, string? original, double hostWidth, double hostHeight, double aspect, double subPos)
     {
         if (hostWidth <= 0 || hostHeight <= 0) return "";
-        double w = 1080.0 * hostWidth / hostHeight;
+        double w = Height * hostWidth / hostHeight;
         double ar = aspect > 0 ? aspect : hostWidth / hostHeight;
-        double playH = 1080.0 * Math.Min(1, hostWidth / ar / hostHeight);
-        double blackY = (1080 - playH) / 2;
+        double playH = Height * Math.Min(1, hostWidth / ar / hostHeight);
+        double blackY = (Height - playH) / 2;
         double font = SubtitleStyle.FontSize(ar) * playH / 1080;
         double origFont = font * 0.7;
-        double y = 1080 - blackY - 0.058 * playH + 0.1 * font - (100 - subPos) / 100 * playH;
+        double y = Height - blackY - 0.058 * playH + 0.1 * font - (100 - subPos) / 100 * playH;
 
         string style = Line(text, original, w / 2, y, font, "FF", 0.06 * origFont, 0.20, 0.05 * origFont);
         string outline = Line(text, original, w / 2, y, font, "00", 0.03 * origFont, 0.33, 0.01 * origFont);

@@ -196,7 +196,7 @@ internal sealed partial class AiSubsReader : IDisposable
                         : AiSubsCuts.Quietest(buffer, count, need * 2 / 3, need);
                     await RecogniseAsync(buffer, windowSize, audioAt, stop);
 
-                    var readTo = audioAt + windowSize / 16000d;
+                    var readTo = audioAt + windowSize / (double)AiSubsCuts.Rate;
                     Cover(audioAt, readTo);
                     audioAt = readTo;
                     Array.Copy(buffer, windowSize, buffer, 0, count - windowSize);
@@ -340,7 +340,7 @@ internal sealed partial class AiSubsReader : IDisposable
         if (AiSubsCuts.HasSpeech(heard)) Decide(heard.Language);
 
         var source = Language ?? heard.Language;
-        var written = count / 16000d;
+        var written = count / (double)AiSubsCuts.Rate;
         var lines = 0;
         foreach (var line in heard.Segments)
         {
