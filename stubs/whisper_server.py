@@ -78,7 +78,7 @@ def stretches(pcm, rate):
             found[-1][1] = at + step
         else:
             found.append([at, at + step])
-    return [(a, b) for a, b in found if b - a >= SHORTEST * rate]
+    return [(begin, stop) for begin, stop in found if stop - begin >= SHORTEST * rate]
 
 
 def pitch(pcm, rate):
@@ -113,9 +113,9 @@ class Handler(JsonHandler):
         hint = fields.get("language", b"auto").decode()
         language = "english" if hint == "auto" else NAMES.get(hint, hint)
         segments = []
-        for i, (a, b) in enumerate(stretches(pcm, rate)):
-            start, end = a / rate, b / rate
-            text = " tone %d Hz %.2f-%.2fs" % (round(pitch(pcm[a:b], rate)), start, end)
+        for i, (begin, stop) in enumerate(stretches(pcm, rate)):
+            start, end = begin / rate, stop / rate
+            text = " tone %d Hz %.2f-%.2fs" % (round(pitch(pcm[begin:stop], rate)), start, end)
             segments.append({"id": i, "text": text, "start": round(start, 2), "end": round(end, 2)})
         text = "".join(s["text"] for s in segments)
         if fields.get("response_format", b"json").decode() in ("json", "verbose_json"):
